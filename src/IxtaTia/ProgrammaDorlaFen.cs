@@ -1,0 +1,4 @@
+namespace IxtaTia;
+
+/// <summary>Esito di un controllo manuale</summary>
+internal enum EsitoControllo { Disponibile, Aggiornato, NonVerificabile, Errore }

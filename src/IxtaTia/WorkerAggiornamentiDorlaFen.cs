@@ -1,0 +1,9 @@
+namespace IxtaTia;
+
+internal enum CategoriaAvviso
+{
+    Informazione,
+    Successo,
+    Avviso,
+    Errore,
+}
