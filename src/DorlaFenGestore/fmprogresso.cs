@@ -38,7 +38,7 @@ namespace IxtaTia {
             CancellationToken token = annullamento.Token;
             Func<IProgress<int>, CancellationToken, string> lavoroDaEseguire = lavoro;
             Task.Run(() => lavoroDaEseguire(progresso, token)).ContinueWith(t => {
-                risultato = t.IsCompletedSuccessfully ? t.Result : null;
+                risultato = t.Status == TaskStatus.RanToCompletion ? t.Result : null;
                 if (!IsDisposed && IsHandleCreated) DialogResult = risultato != null ? DialogResult.OK : DialogResult.Cancel;
             }, TaskScheduler.FromCurrentSynchronizationContext());
         }

@@ -28,7 +28,7 @@ internal sealed class ListViewDorlaFen : ListView
     protected override void OnHandleCreated(EventArgs e)
     {
         base.OnHandleCreated(e);
-        SetWindowTheme(Handle, "", "");
+        try { SetWindowTheme(Handle, "", ""); } catch (DllNotFoundException) { }
     }
 
     protected override void OnDrawColumnHeader(DrawListViewColumnHeaderEventArgs e)
