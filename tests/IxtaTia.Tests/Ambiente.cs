@@ -61,7 +61,17 @@ public abstract class Ambiente : IDisposable
 
     protected int richieste;
 
-    protected static byte[] manifest(string json) => System.Text.Encoding.UTF8.GetBytes(json);
+    protected static byte[] manifest(string json) => System.Text.Encoding.UTF8.GetBytes(json.Replace('\'', '"'));
+
+    /// <summary>Impostazioni globali con il sito dato, un tentativo solo.</summary>
+    protected static void globale(string indirizzosito)
+    {
+        var cfg = Gestore.caricacfgfnz();
+        cfg.globale.indirizzosito = indirizzosito;
+        cfg.globale.tentativi = 1;
+        cfg.globale.timeoutsecondi = 5;
+        Gestore.salvacfgfnz(cfg);
+    }
 
     /// <summary>Esegue l'azione chiudendo ogni finestra modale che apre e annotandone il contenuto.</summary>
     protected void conchiusura(Action azione, string bottone = "")
