@@ -26,8 +26,8 @@ EOT
 if [ ! -f "$prova/localhost.crt" ]; then
   openssl req -x509 -newkey rsa:2048 -nodes -days 365 -subj /CN=localhost -addext subjectAltName=DNS:localhost \
     -keyout "$prova/localhost.key" -out "$prova/localhost.crt" 2>/dev/null
-  cert-sync --user "$prova/localhost.crt" >/dev/null
 fi
+cert-sync --user "$prova/localhost.crt" >/dev/null
 [ -f "$dati/impostazioni.json" ] || printf '{"globale": {"indirizzosito": "https://localhost:%s"}}\n' "$porta" > "$dati/impostazioni.json"
 python3 "$radice/stubs/sito.py" "$prova/sito" "$porta" "$prova/localhost.crt" "$prova/localhost.key" 2>"$prova/sito.log" &
 sito=$!

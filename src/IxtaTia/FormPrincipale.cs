@@ -85,7 +85,7 @@ internal sealed class FormPrincipale : FormBaseDorlaFen
         btncontrolla.Click += (s, e) => controllatuttifnz();
         btnimpostazioni.Click += (s, e) => { Gestore.mostraimpostazionifnz(this); aggiornaelencofnz(); };
         btnaiuto.Click += (s, e) => Gestore.mostramanualefnz(this);
-        tmrapplica.Tick += (s, e) => { controllaattesefnz(); aggiornaintestazionevassoiofnz(); };
+        tmrapplica.Tick += (s, e) => { controllaattesefnz(); aggiornaelencofnz(); };
         // Vassoio: clic sinistro riapre la finestra, destro mostra il menu.
         vassoio.Icon = Gestore.iconadiapplicazionefnz();
         vassoio.Text = "IxtaTia";

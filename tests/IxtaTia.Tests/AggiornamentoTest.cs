@@ -1,4 +1,5 @@
 using System.Security.Cryptography;
+using System.Windows.Forms;
 using Xunit;
 
 namespace IxtaTia.Tests;
@@ -7,7 +8,9 @@ public class AggiornamentoTest : Ambiente
 {
     /// <summary>L'installer: il programma sostituto, che con /aggiorna si copia sull'eseguibile nella cartella di lavoro.</summary>
     private readonly byte[] installer = File.ReadAllBytes(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "DorlaEsempio.exe"));
-    private readonly ProgrammaDorlaFen esempio = programma("DorlaEsempio");
+    private readonly ProgrammaDorlaFen esempio;
+
+    public AggiornamentoTest() => esempio = programma("DorlaEsempio");
 
     /// <summary>Pubblica l'installer con l'impronta e la dimensione date e restituisce la voce del manifest letta da un controllo.</summary>
     private VoceManifest pubblica(string? sha256 = null, long? dimensione = null)
@@ -59,18 +62,22 @@ public class AggiornamentoTest : Ambiente
     }
 
     [Fact]
-    public void aggiornamento_in_attesa_installato_una_volta_e_tolto()
+    public void aggiornamento_in_attesa_installato_una_volta_dal_launcher_e_stato_che_segue()
     {
         Assert.True(Gestore.rimandafnz(esempio, pubblica(), null));
         Assert.StartsWith("In attesa", Gestore.statofnz(Gestore.caricacfgfnz(), esempio));
-        Assert.True(Gestore.haattesefnz(Gestore.caricacfgfnz()));
 
-        Assert.True(Gestore.applicapendentefnz(esempio));
-        Assert.False(Gestore.applicapendentefnz(esempio));
-
-        Assert.False(Gestore.haattesefnz(Gestore.caricacfgfnz()));
+        using var f = new FormPrincipale(false);
+        f.Show();
         Assert.True(installato());
+        Assert.False(Gestore.haattesefnz(Gestore.caricacfgfnz()));
+        Assert.False(Gestore.applicapendentefnz(esempio));
         Assert.Equal("1.1", Gestore.caricacfgfnz().tentativo.versioneattesa);
+
+        typeof(System.Windows.Forms.Timer).GetMethod("OnTick", privato)!.Invoke(campo(f, "tmrapplica"), new object[] { EventArgs.Empty });
+        var riga = ((ListView)campo(f, "lista")).Items.Cast<ListViewItem>().Single();
+        Assert.Equal("1.1.0.0", riga.SubItems[1].Text);
+        Assert.StartsWith("Aggiornato", riga.SubItems[2].Text);
     }
 
     [Fact]

@@ -1,4 +1,5 @@
 using System.Net;
+using System.Reflection;
 using System.Windows.Forms;
 using Xunit;
 
@@ -60,6 +61,12 @@ public abstract class Ambiente : IDisposable
     }
 
     protected int richieste;
+
+    protected const BindingFlags privato = BindingFlags.Instance | BindingFlags.NonPublic;
+
+    protected static object campo(object oggetto, string nome) => oggetto.GetType().GetField(nome, privato)!.GetValue(oggetto)!;
+
+    protected static void chiama(object oggetto, string metodo) => oggetto.GetType().GetMethod(metodo, privato)!.Invoke(oggetto, null);
 
     protected static byte[] manifest(string json) => System.Text.Encoding.UTF8.GetBytes(json.Replace('\'', '"'));
 

@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.Reflection;
 using System.Windows.Forms;
 using Xunit;
 
@@ -17,12 +16,6 @@ public class LauncherTest : Ambiente
         Process.Start("chmod", "+x " + file)!.WaitForExit();
         return Gestore.rilevaprogrammifnz().Single(p => p.nome == nome);
     }
-
-    private static object campo(object oggetto, string nome) =>
-        oggetto.GetType().GetField(nome, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(oggetto)!;
-
-    private static void chiama(object oggetto, string metodo) =>
-        oggetto.GetType().GetMethod(metodo, BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(oggetto, null);
 
     private static List<string> visibili(FormPrincipale f)
     {
@@ -96,7 +89,7 @@ public class LauncherTest : Ambiente
         Assert.Equal(new[] { "Beta" }, visibili(f));
 
         chiama(f, "costruisciMenuVassoio");
-        f.GetType().GetField("mostranascosti", BindingFlags.Instance | BindingFlags.NonPublic)!.SetValue(f, true);
+        f.GetType().GetField("mostranascosti", privato)!.SetValue(f, true);
         Assert.Equal(new[] { "Alfa", "Beta" }, visibili(f));
         Assert.Equal(Color.Gray, lista.Items[0].ForeColor);
 
