@@ -4,7 +4,7 @@
 sito.py CARTELLA PORTA CERTIFICATO CHIAVE
 At start it reads CARTELLA/pubblica.json ({nome: {versione, installer, url, novita}}),
 computes each published file's sha256 and size and writes CARTELLA/script/manifest.json,
-then serves CARTELLA. RALLENTA=secondi pauses after each 4 KiB sent, to see a slow download.
+then serves CARTELLA. RALLENTA=secondi pauses after each KiB sent, to see a slow download.
 """
 import functools, hashlib, http.server, json, os, ssl, sys, time
 
@@ -23,7 +23,7 @@ with open(os.path.join(cartella, 'script', 'manifest.json'), 'w') as f:
 
 class Gestore(http.server.SimpleHTTPRequestHandler):
     def copyfile(self, sorgente, destinazione):
-        while blocco := sorgente.read(4096):
+        while blocco := sorgente.read(1024):
             destinazione.write(blocco)
             time.sleep(float(os.environ.get('RALLENTA', '0')))
 
