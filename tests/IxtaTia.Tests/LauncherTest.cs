@@ -88,7 +88,6 @@ public class LauncherTest : Ambiente
         Assert.Equal(new[] { "Alfa" }, Gestore.caricacfglauncherfnz().nascosti);
         Assert.Equal(new[] { "Beta" }, visibili(f));
 
-        chiama(f, "costruisciMenuVassoio");
         f.GetType().GetField("mostranascosti", privato)!.SetValue(f, true);
         Assert.Equal(new[] { "Alfa", "Beta" }, visibili(f));
         Assert.Equal(Color.Gray, lista.Items[0].ForeColor);
