@@ -387,7 +387,7 @@ namespace IxtaTia {
         private static bool installafnz(ProgrammaDorlaFen p, string installer, string versione, IWin32Window? owner) {
             CfgRoot cfg = caricacfgfnz();
             try {
-                Process.Start(new ProcessStartInfo(installer, cfg.globale.argomentoinstaller) { WorkingDirectory = p.cartella, UseShellExecute = false });
+                Process.Start(new ProcessStartInfo(installer, cfg.globale.argomentoinstaller) { WorkingDirectory = p.cartella, UseShellExecute = true });
             } catch (Exception ex) {
                 mostraavvisofnz(owner, "Impossibile avviare l'installazione di " + p.nome + ": " + ex.Message, CategoriaAvviso.Errore);
                 return false;
