@@ -16,7 +16,7 @@ namespace IxtaTia {
         internal static readonly Color glocolorecampo = Color.FromArgb(48, 48, 58);
         internal static readonly Color glocoloreintestazione = Color.FromArgb(22, 22, 28);
         internal static readonly Color glocolorepiede = Color.FromArgb(24, 24, 30);
-        internal static readonly Color glocolorertesto = Color.FromArgb(228, 228, 234);
+        internal static readonly Color glocoloretesto = Color.FromArgb(228, 228, 234);
         internal static readonly Color glocoloretestoinput = Color.FromArgb(245, 245, 250);
         internal static readonly Color glocolorenota = Color.FromArgb(150, 150, 165);
         internal static readonly Color glocoloreaccento = Color.FromArgb(0, 153, 221);
@@ -452,14 +452,14 @@ namespace IxtaTia {
         }
 
         internal static Button creabottonefnz(string testo, Color colore) {
-            Button bottone = new Button { Text = testo, FlatStyle = FlatStyle.Flat, BackColor = colore, ForeColor = glocolorertesto, Font = glofontbase, Cursor = Cursors.Hand, UseVisualStyleBackColor = false };
+            Button bottone = new Button { Text = testo, FlatStyle = FlatStyle.Flat, BackColor = colore, ForeColor = glocoloretesto, Font = glofontbase, Cursor = Cursors.Hand, UseVisualStyleBackColor = false };
             bottone.Size = new Size(TextRenderer.MeasureText(testo, glofontbase).Width + 24, 30);
             bottone.FlatAppearance.BorderSize = 0;
             return bottone;
         }
 
         internal static TableLayoutPanel creatabellafnz() {
-            return new TableLayoutPanel { ColumnCount = 2, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, BackColor = glocolorearea, ForeColor = glocolorertesto };
+            return new TableLayoutPanel { ColumnCount = 2, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, BackColor = glocolorearea, ForeColor = glocoloretesto };
         }
 
         internal static void aggiungirigatabellafnz(TableLayoutPanel tabella, string etichetta, params Control[] controlli) {
@@ -477,7 +477,7 @@ namespace IxtaTia {
         internal static void stilizzacontrollifnz(Control radice) {
             foreach (Control c in radice.Controls) {
                 if (c is TextBox || c is NumericUpDown || c is ComboBox) { c.BackColor = glocolorecampo; c.ForeColor = glocoloretestoinput; }
-                else if (c is Label || c is CheckBox) c.ForeColor = glocolorertesto;
+                else if (c is Label || c is CheckBox) c.ForeColor = glocoloretesto;
                 stilizzacontrollifnz(c);
             }
         }

@@ -22,20 +22,20 @@ namespace IxtaTia {
     // ================================================================= FINESTRA AVVISO
     internal sealed class FormAvviso : FormBaseDorlaFen {
         private readonly ProgrammaDorlaFen programma; private readonly VoceManifest voce; internal bool annullatutto;
-        internal FormAvviso(ProgrammaDorlaFen p, VoceManifest v, bool gianggiornato) : base("IxtaTia v" + Gestore.versionegestorefnz()) {
+        internal FormAvviso(ProgrammaDorlaFen p, VoceManifest v, bool giaaggiornato) : base("IxtaTia v" + Gestore.versionegestorefnz()) {
             programma = p; voce = v; annullatutto = false;
             FormBorderStyle = FormBorderStyle.FixedDialog; MaximizeBox = false; MinimizeBox = false;
             StartPosition = FormStartPosition.CenterScreen; ClientSize = new Size(650, 380);
-            Panel intest = Gestore.creaintestazionefnz(gianggiornato ? "Programma aggiornato" : "Aggiornamento disponibile");
+            Panel intest = Gestore.creaintestazionefnz(giaaggiornato ? "Programma aggiornato" : "Aggiornamento disponibile");
             Panel piede = Gestore.creapiedefnz("Analyst: DorlaFen | Dev: Claude AI | v" + Gestore.versionegestorefnz() + " | CC BY 4.0 - dorlafen.example");
             Label l1 = new Label { Text = "Programma: " + p.nome, AutoSize = true, Location = new Point(16, 70) };
             Label l2 = new Label { Text = "Versione installata: " + p.versione, AutoSize = true, Location = new Point(16, 92) };
-            Label l3 = new Label { Text = "Versione nuova: " + (v != null ? v.versione : "-"), AutoSize = true, Location = new Point(16, 114), Visible = !gianggiornato };
+            Label l3 = new Label { Text = "Versione nuova: " + (v != null ? v.versione : "-"), AutoSize = true, Location = new Point(16, 114), Visible = !giaaggiornato };
             Label l4 = new Label { Text = "Novita': " + (v != null && v.novita.Length > 0 ? v.novita : "nessuna descrizione"), AutoSize = false, Location = new Point(16, 142), Size = new Size(618, 110) };
             FlowLayoutPanel bar = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 56, Padding = new Padding(10, 10, 10, 8), BackColor = Gestore.glocolorepiede, FlowDirection = FlowDirection.LeftToRight };
             Button ann = Gestore.creabottonefnz("Annulla tutto", Gestore.globottonedistruttivo); ann.Size = new Size(140, 32);
             ann.Click += (s, e) => { annullatutto = true; Close(); };
-            if (gianggiornato) {
+            if (giaaggiornato) {
                 Button ch = Gestore.creabottonefnz("Chiudi", Gestore.globottoneprimario); ch.Size = new Size(120, 32);
                 ch.Click += (s, e) => Close();
                 bar.Controls.Add(ch); bar.Controls.Add(ann);

@@ -6,7 +6,7 @@ internal class FormBaseDorlaFen : Form
     {
         Text = titolo;
         BackColor = Gestore.glocolorefondo;
-        ForeColor = Gestore.glocolorertesto;
+        ForeColor = Gestore.glocoloretesto;
         Font = Gestore.glofontbase;
         Icon = Gestore.iconadiapplicazionefnz();
     }

@@ -5,20 +5,20 @@ internal sealed class FormFumetto : Form
     private const int secondidurata = 15;
 
     private readonly System.Windows.Forms.Timer timer = new() { Interval = 1000 };
-    private readonly Action alClicazione;
+    private readonly Action alclic;
     private readonly Label conto;
     private int secondirimasti = secondidurata;
     private bool aperturadallutente;
 
-    internal FormFumetto(string titolo, string testo, Action alClicazioneVoce)
+    internal FormFumetto(string titolo, string testo, Action azioneclic)
     {
-        alClicazione = alClicazioneVoce;
+        alclic = azioneclic;
         FormBorderStyle = FormBorderStyle.None;
         TopMost = true;
         ShowInTaskbar = false;
         StartPosition = FormStartPosition.Manual;
         BackColor = Gestore.glocolorecampo;
-        ForeColor = Gestore.glocolorertesto;
+        ForeColor = Gestore.glocoloretesto;
         Font = Gestore.glofontbase;
         Size = new Size(330, 130);
         Cursor = Cursors.Hand;
@@ -61,7 +61,7 @@ internal sealed class FormFumetto : Form
         Controls.Add(lblTesto);
         Controls.Add(conto);
 
-        timer.Tick += (s, e) => tiknfnz();
+        timer.Tick += (s, e) => tickfnz();
         Shown += (s, e) => timer.Start();
         Deactivate += (s, e) => { if (!aperturadallutente) Close(); };
     }
@@ -73,7 +73,7 @@ internal sealed class FormFumetto : Form
         Location = new Point(area.Right - Width - 12, area.Bottom - Height - 12);
     }
 
-    private void tiknfnz()
+    private void tickfnz()
     {
         secondirimasti--;
         if (secondirimasti <= 0)
@@ -87,9 +87,9 @@ internal sealed class FormFumetto : Form
     private void richiamaclicfnz()
     {
         aperturadallutente = true;
-        if (alClicazione != null)
+        if (alclic != null)
         {
-            alClicazione();
+            alclic();
         }
     }
 

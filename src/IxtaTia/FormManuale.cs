@@ -52,7 +52,7 @@ internal sealed class FormManuale : FormBaseDorlaFen
             AutoSize = false,
             Size = new Size(600, 80),
             Location = new Point(12, 10),
-            ForeColor = Gestore.glocolorertesto
+            ForeColor = Gestore.glocoloretesto
         };
     }
 }

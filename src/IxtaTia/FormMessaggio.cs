@@ -26,7 +26,7 @@ internal sealed class FormMessaggio : FormBaseDorlaFen
         testo.Text = messaggio;
         testo.Location = new Point(24, 44);
         testo.Size = new Size(396, 70);
-        testo.ForeColor = Gestore.glocolorertesto;
+        testo.ForeColor = Gestore.glocoloretesto;
 
         Button bottoneok = Gestore.creabottonefnz("OK", Gestore.globottoneprimario);
         bottoneok.Location = new Point(332, 120);

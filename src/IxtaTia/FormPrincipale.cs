@@ -233,7 +233,7 @@ internal sealed class FormPrincipale : FormBaseDorlaFen
             riga.SubItems[1].Text = p.versione;
             riga.SubItems[2].Text = Gestore.statofnz(cfg, p);
             // I programmi nascosti, se mostrati, appaiono in grigio.
-            riga.ForeColor = lau.nascosti.Contains(p.nome) ? Color.Gray : Gestore.glocolorertesto;
+            riga.ForeColor = lau.nascosti.Contains(p.nome) ? Color.Gray : Gestore.glocoloretesto;
         }
         lista.EndUpdate();
         // Le colonne seguono la finestra anche senza ridimensionarla: il testo di stato puo' allungarsi.

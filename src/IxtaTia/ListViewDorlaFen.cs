@@ -21,7 +21,7 @@ internal sealed class ListViewDorlaFen : ListView
         ShowItemToolTips = false;
         BorderStyle = BorderStyle.None;
         BackColor = Gestore.glocolorearea;
-        ForeColor = Gestore.glocolorertesto;
+        ForeColor = Gestore.glocoloretesto;
         Font = Gestore.glofontbase;
     }
 
@@ -63,7 +63,7 @@ internal sealed class ListViewDorlaFen : ListView
             x += larghezzaicona;
         }
 
-        Color colore = e.Item.ForeColor == Color.Gray ? Color.Gray : Gestore.glocolorertesto;
+        Color colore = e.Item.ForeColor == Color.Gray ? Color.Gray : Gestore.glocoloretesto;
         if (e.Item.Selected)
         {
             colore = Color.White;

@@ -26,7 +26,7 @@ internal sealed class RendererMenuDorlaFen : ToolStripProfessionalRenderer
 
     protected override void OnRenderItemText(ToolStripItemTextRenderEventArgs e)
     {
-        e.TextColor = e.Item.Enabled ? Gestore.glocolorertesto : Color.FromArgb(120, 120, 130);
+        e.TextColor = e.Item.Enabled ? Gestore.glocoloretesto : Color.FromArgb(120, 120, 130);
         base.OnRenderItemText(e);
     }
 }
@@ -50,7 +50,7 @@ internal sealed class MenuDorlaFen : ContextMenuStrip
         conlogo = mostralogo;
         Renderer = new RendererMenuDorlaFen();
         BackColor = Gestore.glocolorecampo;
-        ForeColor = Gestore.glocolorertesto;
+        ForeColor = Gestore.glocoloretesto;
         Font = Gestore.glofontbase;
         ShowCheckMargin = false;
         ShowImageMargin = conlogo;
