@@ -1,8 +1,3 @@
-using System.Net.Http;
-using System.Security.Cryptography;
-using System.Text.Json;
-using System.Windows.Forms;
-using System.Drawing.Drawing2D;
 namespace IxtaTia {
     internal sealed class VoceManifest {
         public string versione = "";

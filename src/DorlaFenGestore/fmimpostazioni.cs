@@ -1,4 +1,3 @@
-using System.Text.Json;
 namespace IxtaTia {
     internal sealed class FormImpostazioni : FormBaseDorlaFen {
         private readonly List<ProgrammaDorlaFen> elenco; private readonly CfgRoot cfg;

@@ -1,8 +1,3 @@
-using System.Net.Http;
-using System.Security.Cryptography;
-using System.Text.Json;
-using System.IO.Compression;
-using System.Drawing.Drawing2D;
 namespace IxtaTia {
     internal sealed class CfgLauncher {
         public Dictionary<string, string> ultimiusati { get; set; } = new Dictionary<string, string>();
