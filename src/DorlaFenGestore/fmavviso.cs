@@ -62,7 +62,7 @@ namespace IxtaTia {
         private readonly FormFumetto fumetto;
         internal ContestoNotifica(List<RisultatoControllo> risultati) {
             elenco = risultati;
-            fumetto = new FormFumetto("Aggiornamenti DorlaFen", testonotificafnz(risultati), new Action(apriavvisifnz));
+            fumetto = new FormFumetto("Aggiornamenti DorlaFen", testonotificafnz(risultati), apriavvisifnz);
             fumetto.FormClosed += (s, e) => ExitThread();
             fumetto.Show();
         }

@@ -8,7 +8,7 @@ internal sealed class CfgGlobale
     public int frequenzanumero { get; set; } = 1;
     public string frequenzaunita { get; set; } = "settimane";
     public string indirizzosito { get; set; } = "https://www.dorlafen.example";
-    public string percorsomanifest { get; set; } = "script/manifest.json";
+    public string percorsomanifest { get; set; } = Gestore.glomanifestpredefinito;
     public int timeoutsecondi { get; set; } = 30;
     public int tentativi { get; set; } = 3;
     public string argomentoinstaller { get; set; } = "/aggiorna";

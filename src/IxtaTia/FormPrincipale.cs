@@ -158,7 +158,7 @@ internal sealed class FormPrincipale : FormBaseDorlaFen
     private void aggiornastatobottoniavviofnz()
     {
         var sel = selezionatofnz();
-        bool ok = sel is not null && !string.IsNullOrWhiteSpace(sel!.percorso);
+        bool ok = sel is not null && !string.IsNullOrWhiteSpace(sel.percorso);
         btnavvia.Enabled = ok;
         if (vocemenuavvia is not null)
         {
